@@ -4,7 +4,7 @@ using System.Windows;
 namespace Beehive
 {
     /// <summary>
-    /// Opens the authentication window modelessly; only one instance is allowed at a time.
+    /// Opens the authentication window as a modal dialog; only one instance is allowed at a time.
     /// </summary>
     internal class ShowAuthentication : Button
     {
@@ -19,7 +19,7 @@ namespace Beehive
             //handle the dialog closed event 
             _authentication.Closed += (o, e) => { _authentication = null; };
 
-            _authentication.Show();
+            _authentication.ShowDialog();
         }
     }
 }
