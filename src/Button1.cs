@@ -28,8 +28,8 @@ namespace Beehive;
 /// </summary>
 internal class Button1 : Button
 {
-    private const string GisPushLayersEndpoint = "https://gispush-queue.example/api/GisPushLayers?code=YOUR_FUNCTION_KEY";
-    private const string RawJsonBlobContainerUrl = "https://gispush-storage.example/rawjson/";
+    private static readonly string GisPushLayersEndpoint = Environment.GetEnvironmentVariable("GISPUSH_LAYERS_ENDPOINT") ?? "https://gispush-queue.example/api/GisPushLayers?code=YOUR_FUNCTION_KEY";
+    private static readonly string RawJsonBlobContainerUrl = Environment.GetEnvironmentVariable("GISPUSH_RAWJSON_CONTAINER_URL") ?? "https://gispush-storage.example/rawjson/";
     private static readonly HttpClient BlobClient = new()
     {
         Timeout = TimeSpan.FromMinutes(5)
@@ -426,7 +426,7 @@ internal class Button1 : Button
     {
         try
         {
-            string sasTokenEndpoint = "https://gispush-api.example/api/v1/integrations/gisPush/sasToken";
+            string sasTokenEndpoint = Environment.GetEnvironmentVariable("GISPUSH_SAS_TOKEN_ENDPOINT") ?? "https://gispush-api.example/api/v1/integrations/gisPush/sasToken";
             using (var httpClient = new HttpClient())
             {
                 var resultSasToken = await httpClient.GetAsync(sasTokenEndpoint);
