@@ -196,7 +196,7 @@ internal class Button1 : Button
                     .FirstOrDefault();
                 // Name format: database-UTC timestamp-user id-layer name without spaces-entity
                 // type id-suffix, e.g. "db-20240101120000-7-Roads-12-01".
-                string fileName = $"{bhDbName}-{DateTime.UtcNow.ToString("yyyyMMddHHmmss")}-{bhUserId}-{item.Name.Replace(" ", "")}-{layerGuid}-{uniqueIdxString}";
+                string fileName = $"{bhDbName}-{DateTime.UtcNow.ToString("yyyyMMddHHmmss")}-{bhUserId}-{Uri.EscapeDataString(item.Name.Replace(" ", ""))}-{layerGuid}-{uniqueIdxString}";
 
                 string json = await GetBhJsonFromLayerAsync(item);
                 byte[] bytes = Encoding.UTF8.GetBytes(json);
@@ -275,8 +275,7 @@ internal class Button1 : Button
                 using (var cursor = table.Search(null, true))
                 {
                     sb.Append("{ \"type\": \"FeatureCollection\", \"name\": \"");
-                    // Only quotes are escaped in the layer and field names.
-                    sb.Append(layer.Name.Replace("\"", "\\\""));
+                    sb.Append(EscapeJsonString(layer.Name));
                     sb.Append("\", \"features\": [");
 
                     int rowIndex = 0;
@@ -299,7 +298,7 @@ internal class Button1 : Button
 
                             foreach (var fld in fields)
                             {
-                                if (string.Equals(fld.Name, "shape", StringComparison.OrdinalIgnoreCase))
+                                if (fld.FieldType == FieldType.Geometry)
                                 {
                                     // A null shape is written as JSON null rather than a quoted
                                     // string.
@@ -322,7 +321,7 @@ internal class Button1 : Button
                                 {
                                     //property name and colon
                                     sb.Append('"');
-                                    sb.Append(fld.Name.Replace("\"", "\\\""));
+                                    sb.Append(EscapeJsonString(fld.Name));
                                     sb.Append("\": ");
                                     if (fld.FieldType == FieldType.SmallInteger ||
                                         fld.FieldType == FieldType.Integer ||

@@ -58,6 +58,14 @@ namespace Beehive.Tests
             Assert.Equal(-13627665.0 / 6378137 * 180 / Math.PI, wkt.Coordinate.X, 6);
             Assert.Equal(Math.Atan(Math.Sinh(4547675.0 / 6378137)) * 180 / Math.PI, wkt.Coordinate.Y, 6);
             Assert.Equal(JTokenType.Null, second["geometry"]["wkt"].Type);
+
+            // A geometry field under another name is still written as the feature's WKT.
+            var geomTable = new Table(new[] { new Field("OBJECTID", FieldType.OID), new Field("GEOMETRY", FieldType.Geometry) }, new[] { new object[] { 1, point } });
+            json = await (Task<string>)method.Invoke(new Button1(), new object[] { new BasicFeatureLayer("Valves", geomTable) });
+            System.Text.Json.JsonDocument.Parse(json).Dispose();
+            first = JObject.Parse(json)["features"][0];
+            Assert.Null(first["properties"]["GEOMETRY"]);
+            Assert.Equal("Point", new WKTReader().Read((string)first["geometry"]["wkt"]).GeometryType);
         }
     }
 }
