@@ -190,13 +190,13 @@ internal class Button1 : Button
                 string uniqueIdxString = uniqueIdx.ToString();
                 uniqueIdxString = uniqueIdxString.Substring(uniqueIdxString.Length - 2);
                 // EntityTypeId of the first configured layer with this name, or 0 if none matches.
-                int layerGuid = layersConfiguredForSync
+                int entityTypeId = layersConfiguredForSync
                     .Where(x => string.Equals(x.LayerName, item.Name, StringComparison.OrdinalIgnoreCase))
                     .Select(y => y.EntityTypeId)
                     .FirstOrDefault();
                 // Name format: database-UTC timestamp-user id-layer name without spaces-entity
                 // type id-suffix, e.g. "db-20240101120000-7-Roads-12-01".
-                string fileName = $"{bhDbName}-{DateTime.UtcNow.ToString("yyyyMMddHHmmss")}-{bhUserId}-{Uri.EscapeDataString(item.Name.Replace(" ", ""))}-{layerGuid}-{uniqueIdxString}";
+                string fileName = $"{bhDbName}-{DateTime.UtcNow.ToString("yyyyMMddHHmmss")}-{bhUserId}-{Uri.EscapeDataString(item.Name.Replace(" ", ""))}-{entityTypeId}-{uniqueIdxString}";
 
                 string json = await GetBhJsonFromLayerAsync(item);
                 byte[] bytes = Encoding.UTF8.GetBytes(json);
@@ -490,12 +490,12 @@ internal class Button1 : Button
     /// <returns>The MAC address.</returns>
     private string GetMACAddress()
     {
-        string macAddresses = string.Empty;
+        string macAddress = string.Empty;
         try
         {
             // Picks the first interface that is up, which may be loopback or virtual; the loopback
             // address is an empty string.
-            macAddresses = NetworkInterface.GetAllNetworkInterfaces()
+            macAddress = NetworkInterface.GetAllNetworkInterfaces()
                 .Where(nic => nic.OperationalStatus == OperationalStatus.Up)
                 .Select(nic => nic.GetPhysicalAddress().ToString())
                 .FirstOrDefault();
@@ -504,7 +504,7 @@ internal class Button1 : Button
         {
             ArcGIS.Desktop.Framework.Dialogs.MessageBox.Show("Error: " + ex.Message);
         }
-        return macAddresses;
+        return macAddress;
     }
 
     /// <summary>
