@@ -54,8 +54,7 @@ internal class Button1 : Button
         var body = new { macaddress = macAddress, username = userName, pushcode = "" };
         var serializedJson = JsonConvert.SerializeObject(body);
         request.AddParameter("application/json", serializedJson, ParameterType.RequestBody);
-        string layerApiUrl = GisPushLayersEndpoint;
-        RestClient restClient = new RestClient(layerApiUrl);
+        RestClient restClient = new RestClient(GisPushLayersEndpoint);
         var response = await restClient.ExecuteAsync(request);
         // A non-JSON or empty body deserializes to null and is caught by the check below; the HTTP
         // status is not checked on this first call.
@@ -83,8 +82,7 @@ internal class Button1 : Button
             body = new { macaddress = macAddress, username = userName, pushcode = pushCode };
             serializedJson = JsonConvert.SerializeObject(body);
             request.AddParameter("application/json", serializedJson, ParameterType.RequestBody);
-            layerApiUrl = GisPushLayersEndpoint;
-            restClient = new RestClient(layerApiUrl);
+            restClient = new RestClient(GisPushLayersEndpoint);
             var authResponse = await restClient.ExecuteAsync(request);
             LayerResponse authorizedLayerResponse = JsonConvert.DeserializeObject<LayerResponse>(authResponse.Content);
             // The retry with the code is rejected on a non-OK status, an unreadable body or the
@@ -99,14 +97,14 @@ internal class Button1 : Button
             bhDbName = authorizedLayerResponse.DbName;
             bhUserId = authorizedLayerResponse.UserId;
             //user is authenticated, so get layers configured for this user
-            layersConfiguredForSync = authorizedLayerResponse.Layers.Select(x => x).ToList();
+            layersConfiguredForSync = authorizedLayerResponse.Layers.ToList();
         }
         else
         {
             bhDbName = layerResponse.DbName;
             bhUserId = layerResponse.UserId;
             //user is authenticated, so get layers configured for this user
-            layersConfiguredForSync = layerResponse.Layers.Select(x => x).ToList();
+            layersConfiguredForSync = layerResponse.Layers.ToList();
         }
 
         // The SAS token is appended as the query string of every blob URL, so it is fetched once
@@ -432,8 +430,7 @@ internal class Button1 : Button
                 if (resultSasToken.IsSuccessStatusCode)
                 {
                     var content = await resultSasToken.Content.ReadAsStringAsync();
-                    var sasTokenResult = JsonConvert.DeserializeObject<GetSasTokenResponse>(content);
-                    return sasTokenResult;
+                    return JsonConvert.DeserializeObject<GetSasTokenResponse>(content);
                 }
             }
         }
